@@ -19,6 +19,7 @@ public sealed record Publication(
 
 public static class UpdateServer
 {
+    // Core has no call that turns a document into text, so signing serializes with Core's naming rule itself.
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public static async Task<int> Main(string[] args)
@@ -67,7 +68,7 @@ public static class UpdateServer
         // A news picture is named in the content file by its path and published under its hash.
         var content = string.IsNullOrEmpty(publication.Content)
             ? new LauncherContent()
-            : JsonSerializer.Deserialize<LauncherContent>(File.ReadAllBytes(publication.Content), Json)!;
+            : LauncherJson.Read<LauncherContent>(publication.Content);
         content.News = content.News.Select(entry => entry.Image.Length == 0 ? entry
             : entry with { Image = Store(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(publication.Content!))!, entry.Image), objects) }).ToList();
 
@@ -78,15 +79,14 @@ public static class UpdateServer
 
         var feedPath = Path.Combine(site, "feed.json");
         var revision = File.Exists(feedPath)
-            ? JsonSerializer.Deserialize<LauncherFeed>(JsonSerializer.Deserialize<SignedDocument>(File.ReadAllBytes(feedPath), Json)!.Payload, Json)!.Revision + 1
+            ? LauncherJson.Decode<LauncherFeed>(Encoding.UTF8.GetBytes(LauncherJson.Read<SignedDocument>(feedPath).Payload)).Revision + 1
             : 1;
         File.WriteAllBytes(feedPath, Sign(new LauncherFeed(1, revision, publication.Release, publication.Version, manifestSha256, content), key));
 
         if (launcher.Length > 0)
         {
             Directory.CreateDirectory(launcher);
-            var settings = new LauncherSettings(endpoint, Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()));
-            File.WriteAllBytes(Path.Combine(launcher, "Launcher.json"), JsonSerializer.SerializeToUtf8Bytes(settings, Json));
+            LauncherJson.Write(Path.Combine(launcher, "Launcher.json"), new LauncherSettings(endpoint, Convert.ToBase64String(key.ExportSubjectPublicKeyInfo())));
         }
     }
 

@@ -25,9 +25,10 @@ public static class ClientTransaction
             File.Copy(installed, Path.Combine(folder, "installed.json"), true);
         }
         // From here on the journal exists, and Recover restores the previous release.
-        LauncherJson.Write(Path.Combine(folder, "journal.json"), new Journal(needed.Select(file => file.Path).ToList(), remove));
+        var journal = new Journal(needed.Select(file => file.Path).ToList(), remove);
+        LauncherJson.Write(Path.Combine(folder, "journal.json"), journal);
 
-        var paths = needed.Select(file => file.Path).Concat(remove).ToList();
+        var paths = journal.Needed.Concat(remove).ToList();
         for (var index = 0; index < paths.Count; index++)
         {
             var target = Target(root, paths[index]);
