@@ -1,9 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.IO;
-using System.Security.Cryptography;
-
 namespace BrimeRex.Core;
 
 public sealed record ClientFile(string Path, long Bytes, string Sha256, bool SeedOnly = false);

@@ -1,7 +1,3 @@
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Security.Cryptography;
-
 namespace BrimeRex.Core;
 
 public sealed record VerifiedFile(string Sha256, long Bytes, long Modified, long Created);

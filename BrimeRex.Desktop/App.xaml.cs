@@ -1,6 +1,4 @@
-using System.Net.Http;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 using BrimeRex.Core;
 

@@ -420,7 +420,7 @@ public partial class MainWindow : Window
     {
         // Presses inside buttons or the news list never start a drag, so their own clicks still
         // work.
-        for (DependencyObject? source = args.OriginalSource as DependencyObject; source is not null; source = System.Windows.Media.VisualTreeHelper.GetParent(source))
+        for (DependencyObject? source = args.OriginalSource as DependencyObject; source is not null; source = VisualTreeHelper.GetParent(source))
             if (source is Button or ItemsControl) return;
         if (args.OriginalSource is Image or Border or Grid && args.LeftButton == MouseButtonState.Pressed) DragMove();
     }
@@ -475,7 +475,7 @@ public partial class MainWindow : Window
     {
         // Waits until the dispatcher is idle so pending layout and bindings are applied before
         // rendering.
-        await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
         UpdateLayout();
         // At 96 DPI one pixel equals one layout unit, so the 1100×660 window gives a 1100×660
         // image.
