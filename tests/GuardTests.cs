@@ -4,7 +4,7 @@ using BrimeRex.Core;
 
 namespace BrimeRex.Tests;
 
-public sealed class RuleTests
+public sealed class GuardTests
 {
     [Fact]
     public async Task TamperedFeedOrManifestIsRefused()

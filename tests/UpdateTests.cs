@@ -3,7 +3,7 @@ using BrimeRex.Core;
 
 namespace BrimeRex.Tests;
 
-public sealed class JobTests
+public sealed class UpdateTests
 {
     [Fact]
     public async Task StartInstallsEveryFileAndRecordsTheRelease()
